@@ -309,7 +309,7 @@ public class SailPlayOrderDuplicateService : ISailPlayOrderDuplicateService
                     {
                         order = operationService.GetOrderById(order.Id);
 
-                        var compoundRootItem = order.Items.FirstOrDefault(item =>
+                        var compoundRootItem = order.Items.LastOrDefault(item =>
                             item is IOrderCompoundItem rootCompound &&
                             compoundGroup.Any(x => x.IikoProduct.Number == rootCompound.PrimaryComponent.Product.Number));
 
