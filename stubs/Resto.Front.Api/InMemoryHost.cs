@@ -85,16 +85,15 @@ public class EditSession : IEditSession
     }
 
     public INewOrderCompoundItemComponentStub AddPrimaryComponent(Guid id, IProduct product, IOrderStub order, INewOrderCompoundItemStub compoundItem, IProductSize? size)
-    {
-        var component = new OrderCompoundItemComponent(product);
-        _changes.Add(() => ((OrderCompoundItem)compoundItem).Primary = component);
-        return component;
-    }
+        => AddComponent(product, component => ((OrderCompoundItem)compoundItem).Primary = component);
 
     public INewOrderCompoundItemComponentStub AddSecondaryComponent(Guid id, IProduct product, IOrderStub order, INewOrderCompoundItemStub compoundItem, IProductSize? size)
+        => AddComponent(product, component => ((OrderCompoundItem)compoundItem).Secondary = component);
+
+    private OrderCompoundItemComponent AddComponent(IProduct product, Action<OrderCompoundItemComponent> attach)
     {
         var component = new OrderCompoundItemComponent(product);
-        _changes.Add(() => ((OrderCompoundItem)compoundItem).Secondary = component);
+        _changes.Add(() => attach(component));
         return component;
     }
 }
