@@ -61,7 +61,7 @@ public class SailPlayOrderDuplicateService : ISailPlayOrderDuplicateService
             return;
         }
 
-        if (purchase.Cart?.Cart?.Positions?.Count <= 0)
+        if ((purchase.Cart?.Cart?.Positions?.Count ?? 0) <= 0)
         {
             operationService.AddWarningMessage("Заказ не содержал блюд в системе SailPlay");
             _logger.WithoutSentry().Warning("Заказ {Num} не содержал блюд в системе SailPlay. Дублирование отменено", spOrderNum);
@@ -253,7 +253,7 @@ public class SailPlayOrderDuplicateService : ISailPlayOrderDuplicateService
 
                         operationService.AddOrderModifierItem(
                             Guid.NewGuid(),
-                            requiredAmount / (int)Math.Ceiling(productItem.Amount),//iiko считает что я хочу добавить 2 модификатора, а не один с Amount = 2
+                            (int)Math.Ceiling(spItem.Amount / productItem.Amount),//iiko считает что я хочу добавить 2 модификатора, а не один с Amount = 2
                             spItem.IikoProduct,
                             TryGetProductGroup(sailPlayItems, spItem),
                             order,

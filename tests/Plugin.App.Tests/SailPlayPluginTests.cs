@@ -51,12 +51,14 @@ public class SailPlayPluginTests : IDisposable
         return output.ToString();
     }
 
-    [Fact]
-    public void RepeatsPurchaseInOrder()
+    [Theory]
+    [InlineData("1001", Dishes)]
+    [InlineData("1006", "  [101] Бургер x2\n    [301] Сырный соус x1 (Соусы)\n")]
+    public void RepeatsPurchaseInOrder(string spOrderNum, string dishes)
     {
-        Press("1001\n");
+        Press(spOrderNum + "\n");
 
-        Assert.Equal(EmptyOrder + Dishes, _order.ToString());
+        Assert.Equal(EmptyOrder + dishes, _order.ToString());
     }
 
     [Fact]
@@ -75,6 +77,7 @@ public class SailPlayPluginTests : IDisposable
     [InlineData("9999", "Не удалось найти заказ в системе SailPlay")]
     [InlineData("1003", "Не удалось найти заказ в системе SailPlay")]
     [InlineData("1002", "Заказ не содержал блюд в системе SailPlay")]
+    [InlineData("1005", "Заказ не содержал блюд в системе SailPlay")]
     public void PurchaseThatCannotBeRepeatedWarnsAndChangesNothing(string spOrderNum, string warning)
     {
         Assert.Contains(warning, Press(spOrderNum + "\n"));
