@@ -148,7 +148,7 @@ public class SailPlayOrderDuplicateService : ISailPlayOrderDuplicateService
                         );
                         // сохраняем идентификатор позиции, созданной в заказе, чтобы затем корректно привязывать
                         // модификаторы, которые в интерфейсе отображаются «деревом» у родителя
-                        rootProductIdsByNum[spItem.Num.ToString()] = rootProductId;
+                        rootProductIdsByNum[spItem.Num] = rootProductId;
                     }, 3);
                 }
                 catch (Exception ex)
@@ -190,7 +190,7 @@ public class SailPlayOrderDuplicateService : ISailPlayOrderDuplicateService
         {
             var rootProductNums = sailPlayItems
                 .Where(item => item.IsRootProduct)
-                .Select(item => item.Num.ToString())
+                .Select(item => item.Num)
                 .ToHashSet();
 
             order = operationService.GetOrderById(order.Id);
@@ -284,7 +284,7 @@ public class SailPlayOrderDuplicateService : ISailPlayOrderDuplicateService
                 var compoundRootNum = compoundGroup.Key;
                 var components = compoundGroup.ToList();
                 var groupNums = components
-                    .Select(component => component.Num.ToString())
+                    .Select(component => component.Num)
                     .Append(compoundRootNum)
                     .ToHashSet();
                 var modifiers = sailPlayItems
@@ -421,14 +421,14 @@ public class SailPlayOrderDuplicateService : ISailPlayOrderDuplicateService
         rootItem[compoundRootNum] = compoundRoot;
 
         var compoundPrimaryComponent = editSession.AddPrimaryComponent(Guid.NewGuid(), primaryItem.IikoProduct, order, compoundRoot, null);
-        childItem[primaryItem.Num.ToString()] = compoundPrimaryComponent;
+        childItem[primaryItem.Num] = compoundPrimaryComponent;
 
         var secondaryItem = components.FirstOrDefault(x => x != primaryItem);
 
         if (secondaryItem != null)
         {
             var compoundSecondaryComponent = editSession.AddSecondaryComponent(Guid.NewGuid(), secondaryItem.IikoProduct, order, compoundRoot, null);
-            childItem[secondaryItem.Num.ToString()] = compoundSecondaryComponent;
+            childItem[secondaryItem.Num] = compoundSecondaryComponent;
 
             // Создаем список модификаторов вторичной составной позиции
             var secondaryChildModifiers = sailPlayItems
