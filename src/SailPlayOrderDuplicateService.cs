@@ -402,7 +402,7 @@ public class SailPlayOrderDuplicateService : ISailPlayOrderDuplicateService
         var rootItem = new Dictionary<string, INewOrderCompoundItemStub>();
         var childItem = new Dictionary<string, INewOrderCompoundItemComponentStub>();
 
-        // 1) Основной/первичный компонент
+        // Основной/первичный компонент
         var primaryItem = components.FirstOrDefault(x => x.IikoProduct is not null);
         if (primaryItem is null)
         {
@@ -435,7 +435,7 @@ public class SailPlayOrderDuplicateService : ISailPlayOrderDuplicateService
                 .Where(x => x.ParentNum == secondaryItem.Num)
                 .ToList();
 
-            // 4) Добавим модификаторы, относящиеся ко вторичному компоненту
+            // Добавим модификаторы, относящиеся ко вторичному компоненту
             if (secondaryChildModifiers != null && secondaryChildModifiers.Any())
             {
                 foreach (var modifierForSecondaryComponent in secondaryChildModifiers)
