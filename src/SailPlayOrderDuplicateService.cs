@@ -374,18 +374,18 @@ public class SailPlayOrderDuplicateService : ISailPlayOrderDuplicateService
         return TryGetModifierProductGroup(compoundItem, spItem);
     }
 
-    private void LogFailedItem(Exception ex, string itemType, SailPlayItem product, List<string> failedItems)
+    private void LogFailedItem(Exception ex, string itemType, SailPlayItem spItem, List<string> failedItems)
     {
-        failedItems.Add($"[{product.IikoProduct.Number}] {product.IikoProduct.Name}");
-        if (product?.IikoProduct is null)
+        failedItems.Add($"[{spItem.IikoProduct.Number}] {spItem.IikoProduct.Name}");
+        if (spItem?.IikoProduct is null)
         {
             _logger.Error(ex, "Не удалось добавить {ItemType} в заказ из-за ошибки. Num: {Num}",
-            itemType, product?.Num);
+            itemType, spItem?.Num);
         }
         else
         {
             _logger.Error(ex, "Не удалось добавить {ItemType} в заказ из-за ошибки. ProductNumber: {ProductNumber}, ProductName: {ProductName}",
-                itemType, product.IikoProduct.Number, product.IikoProduct.Name);
+                itemType, spItem.IikoProduct.Number, spItem.IikoProduct.Name);
         }
     }
 
@@ -511,7 +511,7 @@ public class SailPlayOrderDuplicateService : ISailPlayOrderDuplicateService
 
     private SailPlayItem? SailPlayItemConvert(PurchaseCartPosition position)
     {
-        var restItem = new SailPlayItem()
+        var spItem = new SailPlayItem()
         {
             Num = position.Num.ToString(),
             ParentNum = NormalizeParentNum(position.ParentPositionNum),
@@ -520,13 +520,13 @@ public class SailPlayOrderDuplicateService : ISailPlayOrderDuplicateService
             IsModifier = position.IsModifier,
         };
 
-        if (restItem.IikoProduct is null)
+        if (spItem.IikoProduct is null)
         {
             _logger.WithoutSentry().Warning("В номеклатуре iiko не удалось найти позицию из карта СП. sku: {Sku}", position.Product?.Sku);
             return null;
         }
 
-        return restItem;
+        return spItem;
     }
 
     private static string? NormalizeParentNum(string? parentNum)
